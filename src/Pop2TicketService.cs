@@ -92,24 +92,28 @@ namespace CyteVo.Pop2Ticket
                 // after this one finishes.
                 _timer.Stop();
 
-                _pop3.Connect();
-                foreach (Pop3.Message message in _pop3.GetMessages())
+                try
                 {
-                    // The stored priority is an int in the settings file and is cast back to
-                    // TicketPriority here without a range check, so a hand-edited value outside
-                    // the enum still reaches AddTicket.
-                    _unfuddle.AddTicket((TicketPriority)_config.UnfuddleDefaultTicketPriority, message.From, message.Subject, message.Body);
+                    _pop3.Connect();
+                    foreach (Pop3.Message message in _pop3.GetMessages())
+                    {
+                        // The stored priority is an int in the settings file and is cast back to
+                        // TicketPriority here without a range check, so a hand-edited value outside
+                        // the enum still reaches AddTicket.
+                        _unfuddle.AddTicket((TicketPriority)_config.UnfuddleDefaultTicketPriority, message.From, message.Subject, message.Body);
                     
-                    // Deletion happens only after the ticket was added, so a message is never
-                    // removed if AddTicket throws for it.
-                    if (_config.Pop3DeleteMessageAfterRead)
-                        _pop3.DeleteMessage(message.ID);
+                        // Deletion happens only after the ticket was added, so a message is never
+                        // removed if AddTicket throws for it.
+                        if (_config.Pop3DeleteMessageAfterRead)
+                            _pop3.DeleteMessage(message.ID);
+                    }
+                    _pop3.Disconnect();
                 }
-                _pop3.Disconnect();
-
-                // If any call above throws, this line is skipped and polling stops until the
-                // service is continued or restarted.
-                _timer.Start();
+                finally
+                {
+                    // Also after a poll that threw, so that polling goes on.
+                    _timer.Start();
+                }
             }
 
         #endregion
