@@ -23,6 +23,7 @@ namespace CyteVo.Pop2Ticket
             private UnfuddleClient _unfuddle;
 
             private bool _failedStartup;
+            private bool _paused;
 
         #endregion
         #region Destructor
@@ -48,8 +49,8 @@ namespace CyteVo.Pop2Ticket
                 InitializeComponent();
 
                 _config = Settings.Load();
-                // Load returns null both when the file is missing and when it cannot be read or
-                // deserialized, so an unreadable file is overwritten here with placeholder values.
+                // Load returns null when the file is missing; a file that cannot be read or
+                // deserialized throws, so the service does not start and the file is kept.
                 if (_failedStartup = (_config == null))
                 {
                     // writes the file and saves the settings
@@ -111,8 +112,9 @@ namespace CyteVo.Pop2Ticket
                 }
                 finally
                 {
-                    // Also after a poll that threw, so that polling goes on.
-                    _timer.Start();
+                    // Also after a poll that threw, so that polling goes on; not after a pause.
+                    if (!_paused)
+                        _timer.Start();
                 }
             }
 
@@ -137,14 +139,15 @@ namespace CyteVo.Pop2Ticket
 
             protected override void OnPause()
             {
-                // Pause only stops the timer; a poll already running finishes normally and then
-                // restarts the timer itself.
+                // A poll already running finishes normally and leaves the timer stopped.
+                _paused = true;
                 _timer.Stop();
                 base.OnPause();
             }
 
             protected override void OnContinue()
             {
+                _paused = false;
                 _timer.Start();
                 base.OnContinue();
             }
@@ -375,7 +378,7 @@ namespace CyteVo.Pop2Ticket
                 }
                 catch (Exception)
                 {
-                    config = null;
+                    throw;
                 }
 
                 return config;

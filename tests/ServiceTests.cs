@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -16,6 +18,14 @@ namespace CyteVo.Pop2Ticket.Tests
             Settings settings = Settings.Load();
             Assert.Equal(60000, settings.Interval);
             Assert.Equal(3, settings.UnfuddleDefaultTicketPriority);
+        }
+
+        [Fact]
+        public void UnreadableSettingsAreKept()
+        {
+            File.WriteAllText(Settings.ConfigFile.FullName, "<Pop2TicketSettings><Interval>1000</Pop2TicketSettings>");
+            Assert.Throws<InvalidOperationException>(() => new Pop2TicketService());
+            Assert.Contains("<Interval>1000", File.ReadAllText(Settings.ConfigFile.FullName));
         }
 
         [Fact]
