@@ -358,7 +358,7 @@ namespace CyteVo.Pop2Ticket
                         {
                             reader = new StreamReader(ConfigFile.FullName, Encoding.UTF8);
 
-                            // The as cast yields null for a root that is not a Settings, which the
+                            // The as cast yields null for a root marked xsi:nil, which the
                             // constructor treats the same as a missing file.
                             config = xml.Deserialize(reader) as Settings;
 
