@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using CyteVo.Pop2Ticket.Unfuddle;
 using Xunit;
 
 namespace CyteVo.Pop2Ticket.Tests
@@ -17,7 +18,7 @@ namespace CyteVo.Pop2Ticket.Tests
 
             Settings settings = Settings.Load();
             Assert.Equal(60000, settings.Interval);
-            Assert.Equal(3, settings.UnfuddleDefaultTicketPriority);
+            Assert.Equal((int)TicketPriority.Normal, settings.UnfuddleDefaultTicketPriority);
         }
 
         [Fact]
@@ -102,7 +103,7 @@ namespace CyteVo.Pop2Ticket.Tests
             settings.UnfuddleProjectID = "7";
             settings.UnfuddleUsername = "desk";
             settings.UnfuddlePassword = unfuddlePassword;
-            settings.UnfuddleDefaultTicketPriority = 4;
+            settings.UnfuddleDefaultTicketPriority = (int)TicketPriority.High;
             settings.Save();
 
             Pop2TicketService service = new Pop2TicketService();
